@@ -130,9 +130,9 @@ static class ClientInstaller
     /// </summary>
     static string UnderRoot(string directory)
     {
-        string root = Path.GetFullPath(BuildRoot).TrimEnd('\\')+"\\";
+        string root = Path.GetFullPath(BuildRoot).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
         string target = Path.GetFullPath(Path.Combine(root,directory));
-        if (!target.StartsWith(root,StringComparison.OrdinalIgnoreCase) || Path.GetDirectoryName(target)!=root.TrimEnd('\\')) throw new IOException("Geçersiz kurulum klasörü.");
+        if (!target.StartsWith(root,StringComparison.OrdinalIgnoreCase) || Path.GetDirectoryName(target)!=root.TrimEnd(Path.DirectorySeparatorChar)) throw new IOException("Geçersiz kurulum klasörü.");
         return target;
     }
 
@@ -202,13 +202,13 @@ static class ClientInstaller
 
     static void Extract(string file,string target,System.Threading.CancellationToken cancellation)
     {
-        string root=Path.GetFullPath(target).TrimEnd('\\')+"\\";
+        string root=Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;
         using(ZipArchive archive=ZipFile.OpenRead(file))
         {
             foreach(ZipArchiveEntry entry in archive.Entries)
             {
                 cancellation.ThrowIfCancellationRequested();
-                string destination=Path.GetFullPath(Path.Combine(root,entry.FullName.Replace('/','\\')));
+                string destination=Path.GetFullPath(Path.Combine(root,entry.FullName.Replace('/',Path.DirectorySeparatorChar)));
                 // Rejects entries that escape the target, contain a drive colon, or carry a Unix
                 // symlink mode (0xA000 in the high 16 bits).
                 if (!destination.StartsWith(root,StringComparison.OrdinalIgnoreCase) || entry.FullName.Contains(":") || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000) throw new InvalidDataException("Paket güvenli olmayan bir dosya yolu içeriyor.");

@@ -1,7 +1,5 @@
-using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using Xunit;
 
 public class PackageTests
@@ -18,18 +16,10 @@ public class PackageTests
     [Fact]
     public void CheckPackageNeedsEveryRequiredFile()
     {
-        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
+        string folder = Game.Make(Game.NewFolder(), null);
         File.Copy(typeof(GameLauncher).Assembly.Location, Path.Combine(folder, "CombatEchoLauncher.exe"));
-        var required = (string[])typeof(GameLauncher).GetField("RequiredFiles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        foreach (string file in required)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, file)));
-            File.WriteAllText(Path.Combine(folder, file), "");
-        }
         Assert.Equal(0, CheckPackage(folder));
-        File.Delete(Path.Combine(folder, required[required.Length - 1]));
+        File.Delete(Path.Combine(folder, Game.RequiredFiles[Game.RequiredFiles.Length - 1]));
         Assert.Equal(1, CheckPackage(folder));
-        Directory.Delete(folder, true);
     }
 }
