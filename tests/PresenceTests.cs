@@ -1,0 +1,43 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+/// <summary>Follow talks to the Discord client stand-in of stubs/Discord.cs, run in this process.</summary>
+public class PresenceTests
+{
+    static Process Run(string program, string arguments)
+    {
+        return Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false });
+    }
+
+    [Fact]
+    public void FollowPublishesGameUntilItEnds()
+    {
+        var log = new StringWriter();
+        new Thread(() => Discord.Serve(TextWriter.Synchronized(log))) { IsBackground = true }.Start();
+
+        using (Process other = Run("/bin/sleep", "3"))
+        {
+            DiscordPresence.Follow(other.Id, other.StartTime.ToUniversalTime().Ticks);
+            Assert.False(other.HasExited);
+            Assert.Equal("", log.ToString());
+        }
+
+        string engine = Path.Combine(Game.NewFolder(), "Engine.exe");
+        File.Copy("/bin/sleep", engine);
+        Run("chmod", "+x " + engine).WaitForExit();
+        using (Process game = Run(engine, "2"))
+        {
+            long ticks = game.StartTime.ToUniversalTime().Ticks;
+            DiscordPresence.Follow(game.Id, ticks);
+            string[] frames = log.ToString().Trim().Split('\n');
+            Assert.Equal(3, frames.Length);
+            Assert.Contains("\"client_id\":\"YOUR_DISCORD_APPLICATION_ID\"", frames[0]);
+            Assert.Contains("\"cmd\":\"SET_ACTIVITY\"", frames[1]);
+            Assert.Contains("\"name\":\"NorsaBex\",\"state\":\"Oyun açık\",\"timestamps\":{\"start\":" + (ticks - new DateTime(1970, 1, 1).Ticks) / 10000000 + "}", frames[1]);
+            Assert.Contains("\"activity\":null", frames[2]);
+        }
+    }
+}
