@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using Xunit;
@@ -17,6 +18,11 @@ static class Game
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
+    }
+
+    internal static void MakeExecutable(string file)
+    {
+        using (Process chmod = Process.Start("chmod", "+x " + file)) chmod.WaitForExit();
     }
 
     /// <summary>Writes every required file and, unless version is null, the version marker.</summary>

@@ -13,7 +13,7 @@ public class PlayTests
     {
         string folder = Game.Make(Game.NewFolder(), null), engine = Path.Combine(folder, "Engine.exe");
         File.WriteAllText(engine, "#!/bin/sh\necho \"$*\" > started.txt\n");
-        Process.Start("chmod", "+x " + engine).WaitForExit();
+        Game.MakeExecutable(engine);
         return folder;
     }
 

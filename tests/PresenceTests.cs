@@ -27,7 +27,7 @@ public class PresenceTests
 
         string engine = Path.Combine(Game.NewFolder(), "Engine.exe");
         File.Copy("/bin/sleep", engine);
-        Run("chmod", "+x " + engine).WaitForExit();
+        Game.MakeExecutable(engine);
         using (Process game = Run(engine, "2"))
         {
             long ticks = game.StartTime.ToUniversalTime().Ticks;
