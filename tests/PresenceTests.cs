@@ -12,11 +12,18 @@ public class PresenceTests
         return Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false });
     }
 
+    static string Named(int id)
+    {
+        using (Process process = Process.GetProcessById(id)) return process.ProcessName;
+    }
+
     [Fact]
     public void FollowPublishesGameUntilItEnds()
     {
         var log = new StringWriter();
         new Thread(() => Discord.Serve(TextWriter.Synchronized(log))) { IsBackground = true }.Start();
+        // Follow tries each pipe once before it waits on the game, so the stand-in must listen first.
+        for (int wait = 0; wait < 100 && !File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_discord-ipc-0")); wait++) Thread.Sleep(10);
 
         using (Process other = Run("/bin/sleep", "3"))
         {
@@ -30,6 +37,8 @@ public class PresenceTests
         Game.MakeExecutable(engine);
         using (Process game = Run(engine, "2"))
         {
+            // Until exec has run, the child still carries Mono's name, and Follow would leave.
+            for (int wait = 0; wait < 100 && Named(game.Id) != "Engine"; wait++) Thread.Sleep(10);
             long ticks = game.StartTime.ToUniversalTime().Ticks;
             DiscordPresence.Follow(game.Id, ticks);
             string[] frames = log.ToString().Trim().Split('\n');
