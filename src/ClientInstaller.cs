@@ -20,17 +20,17 @@ sealed class ClientRelease
 
     internal ClientRelease(string manifest)
     {
-        string[] v = manifest.Trim().Split('\n');
+        string[] lines = manifest.Trim().Split('\n');
         Version release;
         long bytes;
         // The version must carry all four parts, because install folders are named by
         // Version.ToString() and compared with ==. Size must lie between 1024 bytes and 20 GiB (20
         // << 30 = 21474836480). The digest must be exactly 64 hex characters.
-        if (v.Length != 3 || !Version.TryParse(v[0].Trim(),out release) || release.Build < 0 || release.Revision < 0 || !long.TryParse(v[1].Trim(),NumberStyles.None,CultureInfo.InvariantCulture,out bytes) || bytes < 1024 || bytes > (long)20 << 30 || !Regex.IsMatch(v[2].Trim(),@"\A[0-9a-fA-F]{64}\z")) throw new InvalidDataException("Yayın bilgisi geçersiz.");
+        if (lines.Length != 3 || !Version.TryParse(lines[0].Trim(),out release) || release.Build < 0 || release.Revision < 0 || !long.TryParse(lines[1].Trim(),NumberStyles.None,CultureInfo.InvariantCulture,out bytes) || bytes < 1024 || bytes > (long)20 << 30 || !Regex.IsMatch(lines[2].Trim(),@"\A[0-9a-fA-F]{64}\z")) throw new InvalidDataException("Yayın bilgisi geçersiz.");
         Version = release;
         Bytes = bytes;
         // Upper-cased so it matches BitConverter.ToString output, which uses capital hex digits.
-        Sha256 = v[2].Trim().ToUpperInvariant();
+        Sha256 = lines[2].Trim().ToUpperInvariant();
     }
 }
 
