@@ -25,7 +25,7 @@ static class DiscordPresence
             NamedPipeClientStream pipe=null;string last=null;DateTime lastPublish=DateTime.MinValue;
             // Converts .NET ticks to Unix seconds: 10,000,000 ticks per second, counted from
             // 1970-01-01.
-            long started=(startTicks-new DateTime(1970,1,1).Ticks)/10000000;
+            long started=(startTicks-new DateTime(1970,1,1).Ticks)/TimeSpan.TicksPerSecond;
             int managerPid=Process.GetCurrentProcess().Id;
             // The state is republished when it changes or at least once a minute. A new connection
             // resets last so it publishes immediately.
