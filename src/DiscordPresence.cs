@@ -103,8 +103,7 @@ static class DiscordPresence
         Buffer.BlockCopy(BitConverter.GetBytes(opcode),0,frame,0,4);
         Buffer.BlockCopy(BitConverter.GetBytes(body.Length),0,frame,4,4);
         Buffer.BlockCopy(body,0,frame,8,body.Length);
-        System.Threading.Tasks.Task operation=pipe.WriteAsync(frame,0,frame.Length);
-        AwaitPipe(operation);
+        AwaitPipe(pipe.WriteAsync(frame,0,frame.Length));
     }
 
     static string Receive(Stream pipe)
@@ -131,7 +130,7 @@ static class DiscordPresence
         int done=0;
         while(done<count)
         {
-            System.Threading.Tasks.Task<int> operation=pipe.ReadAsync(buffer,done,count-done);
+            Task<int> operation=pipe.ReadAsync(buffer,done,count-done);
             AwaitPipe(operation);
             int read=operation.Result;
             // A zero-byte read means the other end closed the pipe.
@@ -141,7 +140,7 @@ static class DiscordPresence
         return buffer;
     }
 
-    static void AwaitPipe(System.Threading.Tasks.Task operation)
+    static void AwaitPipe(Task operation)
     {
         // Asynchronous pipe operations are given 2.2 seconds. Faults are rewrapped as IOException
         // so Follow's handlers drop and reconnect the pipe.

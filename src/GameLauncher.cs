@@ -362,7 +362,7 @@ internal sealed class GameLauncher : Form
             using (Process.Start(new ProcessStartInfo { FileName = package, WorkingDirectory = gameFolder, UseShellExecute = false })) { }
             Close();
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (Win32Exception)
         {
             status.Text = "Güncelleme hazır. Yeni launcher’ı kurulum klasöründen aç.";
         }
