@@ -56,12 +56,12 @@ internal sealed class GameLauncher : Form
     {
         // The helper mode is chosen only with exactly three arguments that all parse. Any other
         // argument list opens the normal window.
-        int discordProcess;
-        long discordTicks;
+        int gamePid;
+        long startTicks;
         if (args.Length == 3 && args[0] == "--discord-presence" &&
-            int.TryParse(args[1], out discordProcess) && long.TryParse(args[2], out discordTicks))
+            int.TryParse(args[1], out gamePid) && long.TryParse(args[2], out startTicks))
         {
-            DiscordPresence.Follow(discordProcess, discordTicks);
+            DiscordPresence.Follow(gamePid, startTicks);
             return;
         }
 
