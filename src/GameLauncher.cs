@@ -319,12 +319,12 @@ internal sealed class GameLauncher : Form
         play.Enabled = false;
         previousVersion.Visible = false;
         status.Text = "İndirme başlatılıyor."; transfer.Value = 0; transfer.Style = ProgressBarStyle.Continuous; transfer.Visible = true;
-        bool opened = false;
+        bool installed = false;
         var progress = new Progress<int>(Report);
         try
         {
             gameFolder = await ClientInstaller.InstallAsync(latest, gameFolder, Complete, progress, installing.Token);
-            opened = true;
+            installed = true;
             SetPlayState("Kurulum tamamlandı. Oyuna başlayabilirsin.");
         }
         catch (Exception error)
@@ -345,7 +345,7 @@ internal sealed class GameLauncher : Form
         }
         // The new launcher is only opened after the finally block has run, so installing is
         // already cleared. IsDisposed guards against the form having closed in the meantime.
-        if (opened && !IsDisposed) OpenInstalledLauncher();
+        if (installed && !IsDisposed) OpenInstalledLauncher();
     }
 
     private void OpenInstalledLauncher()
