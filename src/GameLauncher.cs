@@ -350,16 +350,16 @@ internal sealed class GameLauncher : Form
 
     private void OpenInstalledLauncher()
     {
-        string package = Path.Combine(gameFolder, "CombatEchoLauncher.exe");
-        if (!File.Exists(package)) return;
-        FileVersionInfo info = FileVersionInfo.GetVersionInfo(package);
+        string launcher = Path.Combine(gameFolder, "CombatEchoLauncher.exe");
+        if (!File.Exists(launcher)) return;
+        FileVersionInfo info = FileVersionInfo.GetVersionInfo(launcher);
         Version version = new Version(info.FileMajorPart, info.FileMinorPart, info.FileBuildPart, info.FilePrivatePart);
         // The launcher inside the installed game is started only when its file version is strictly
         // newer than this one, which prevents relaunching the same or an older copy in a loop.
         if (version <= typeof(GameLauncher).Assembly.GetName().Version) return;
         try
         {
-            using (Process.Start(new ProcessStartInfo { FileName = package, WorkingDirectory = gameFolder, UseShellExecute = false })) { }
+            using (Process.Start(new ProcessStartInfo { FileName = launcher, WorkingDirectory = gameFolder, UseShellExecute = false })) { }
             Close();
         }
         catch (Win32Exception)
